@@ -94,6 +94,12 @@ namespace DD_for_Windows_R2
 
         private SecureContentPack Contents { get; }
 
+        /// <summary>
+        /// Hides the window's resource dictionary so that Resources names the string resources: a
+        /// property of the same name and type lets their static members bind.
+        /// </summary>
+        private static new Properties.Resources Resources => null;
+
         #endregion
 
         #region Html/XmlControlAccessors

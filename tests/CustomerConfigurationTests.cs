@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using CustomerConfiguration;
+using Xunit;
+
+namespace Tests
+{
+    public class CustomerConfigurationTests : IDisposable
+    {
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void PacksAndUnpacksTheContentForACustomer()
+        {
+            var zip = Path.Combine(dir, "content.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("config.ini").Open()))
+            {
+                writer.Write("[Authenticate]\r\nIdentityFile=identity.txt\r\n");
+            }
+
+            SecureContentPack.Pack("Contoso", zip, dir);
+            var pack = Path.Combine(dir, "Contoso.pack");
+            var unpacked = Path.Combine(dir, "unpacked.zip");
+
+            Assert.Equal("Contoso", SecureContentPack.Unpack(pack, unpacked));
+            Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(unpacked));
+            Assert.NotEqual(File.ReadAllBytes(zip), File.ReadAllBytes(pack));
+            Assert.Equal(pack, SecureContentPack.GetSecureContentPackPath(dir));
+        }
+
+        [Fact]
+        public void IssuesAnIdentityThatOnlyItsNameMatches()
+        {
+            var identity = Hash.ComputeHash("Contoso");
+
+            Assert.Equal(0, Hash.GetVersion(identity));
+            Assert.Equal(4 + 128, identity.Length);
+            // The rule by which Authenticator accepts an identity file's second line.
+            Assert.True(Hash.ComputeHash("Contoso", Hash.GetVersion(identity)) == identity);
+            Assert.False(Hash.ComputeHash("Fabrikam", Hash.GetVersion(identity)) == identity);
+        }
+    }
+}
