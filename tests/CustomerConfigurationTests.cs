@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using CustomerConfiguration;
 using Xunit;
 
@@ -33,6 +34,13 @@ namespace Tests
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(unpacked));
             Assert.NotEqual(File.ReadAllBytes(zip), File.ReadAllBytes(pack));
             Assert.Equal(pack, SecureContentPack.GetSecureContentPackPath(dir));
+
+            // The key comes from the customer's name, so a pack renamed for another customer does not open.
+            File.Copy(pack, Path.Combine(dir, "Fabrikam.pack"));
+            // Decrypting with the wrong key mostly fails on the padding, and otherwise gives other bytes.
+            var opened = Record.Exception(() => SecureContentPack.Unpack(Path.Combine(dir, "Fabrikam.pack"), unpacked)) == null
+                && File.ReadAllBytes(unpacked).SequenceEqual(File.ReadAllBytes(zip));
+            Assert.False(opened);
         }
 
         [Fact]

@@ -120,8 +120,10 @@ namespace Tests
             var copy = Path.Combine(dir, "copy");
             var package = MakePackage("Pkg", new[] { Deploy, Entry("bin/run.sh", "echo run $(pwd) >> \"$1\"\ncp -r . \"$2\"\n") },
                 new Config { Os = Windows, Executable = "wrong" },
+                new Config { Executable = "wrong" },
                 new Config
                 {
+                    Os = Unix,
                     DeploymentExecutable = "/bin/sh", DeploymentArguments = new[] { "deploy.sh", Log },
                     Executable = "/bin/sh", Arguments = new[] { "bin/run.sh", Log, copy },
                 });

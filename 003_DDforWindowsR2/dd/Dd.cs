@@ -55,9 +55,9 @@ namespace dd
                 {
                     if (file.Length > Drive.Size) { throw new DdOperationException(DdError.InvalidArgument); }
                     var buffer = new byte[BlockSize];
-                    for (long done = 0; done < file.Length;)
+                    long done = 0;
+                    for (int n; (n = ReadFull(file, buffer, BlockSize)) > 0;)
                     {
-                        var n = ReadFull(file, buffer, BlockSize);
                         var whole = RoundUp(n, Drive.SectorSize);
                         Array.Clear(buffer, n, whole - n);
                         drive.Write(buffer, 0, whole);
@@ -85,9 +85,9 @@ namespace dd
                     }
                     var fileBuffer = new byte[BlockSize];
                     var driveBuffer = new byte[BlockSize];
-                    for (long done = 0; done < file.Length;)
+                    long done = 0;
+                    for (int n; (n = ReadFull(file, fileBuffer, BlockSize)) > 0;)
                     {
-                        var n = ReadFull(file, fileBuffer, BlockSize);
                         var whole = RoundUp(n, Drive.SectorSize);
                         if (ReadFull(drive, driveBuffer, whole) < whole) { throw new DdOperationException(DdError.DriveMayBeBroken); }
                         for (var i = 0; i < n; i++)
