@@ -81,10 +81,7 @@ namespace dd
                 for (long i = 0; i < blocks; i++)
                 {
                     Array.Clear(block, 0, BlockSize);
-                    for (int n, read = 0; read < BlockSize && (n = input.Read(block, read, BlockSize - read)) > 0;)
-                    {
-                        read += n;
-                    }
+                    Dd.ReadFull(input, block, BlockSize);
                     ulong entry = PayloadBlockZero;
                     if (Array.Exists(block, b => b != 0))
                     {

@@ -193,7 +193,7 @@ namespace dd
             }
         }
 
-        private static int ReadFull(Stream stream, byte[] buffer, int count)
+        internal static int ReadFull(Stream stream, byte[] buffer, int count)
         {
             var total = 0;
             for (int n; total < count && (n = stream.Read(buffer, total, count - total)) > 0;)
