@@ -21,6 +21,9 @@ namespace Tests
 
         private string Log => Path.Combine(dir, "log");
 
+        /// <summary>Added to each resource's length, to make a package whose data is cut short.</summary>
+        private long missingBytes;
+
         public void Dispose()
         {
             Directory.Delete(dir, true);
@@ -54,7 +57,7 @@ namespace Tests
                 Str(f.Key);
                 addresses.Add(header.Position);
                 w.Write(0L);
-                w.Write((long)Encoding.UTF8.GetByteCount(f.Value));
+                w.Write(Encoding.UTF8.GetByteCount(f.Value) + missingBytes);
             }
             w.Write((uint)configs.Length);
             foreach (var c in configs)
@@ -102,8 +105,13 @@ namespace Tests
                 {
                     if (dismissMessageBox)
                     {
-                        Process.Start(new ProcessStartInfo("xdotool", "search --name Pkg windowfocus key Return") { UseShellExecute = false })?.WaitForExit();
+                        Process.Start(new ProcessStartInfo("xdotool", "search --name ^(Pkg|Application.Program.Package)$ windowfocus key Return") { UseShellExecute = false })?.WaitForExit();
                     }
+                }
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    throw new TimeoutException("The launcher did not end.");
                 }
                 return process.ExitCode;
             }
@@ -137,7 +145,7 @@ namespace Tests
         }
 
         [Fact]
-        public void StopsOnFailedDeploymentMissingPlatformAndEscapingResource()
+        public void StopsOnFailedDeploymentMissingPlatformEscapingResourceAndBrokenPackage()
         {
             var failing = MakePackage("Pkg", new[] { Entry("deploy.sh", "exit 4\n") },
                 new Config { DeploymentExecutable = "/bin/sh", DeploymentArguments = new[] { "deploy.sh" }, Executable = "/usr/bin/touch", Arguments = new[] { Log } });
@@ -150,6 +158,14 @@ namespace Tests
             var escaping = MakePackage("Pkg", new[] { Entry("../x", "outside") }, new Config { Os = Unix });
             Assert.NotEqual(0, Launch(escaping));
             Assert.False(File.Exists(Path.Combine(Temp, "x")));
+
+            var noPackage = Path.Combine(dir, "Bare.exe");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApplicationProgramPackage.exe"), noPackage);
+            Assert.NotEqual(0, Launch(noPackage, true));
+
+            missingBytes = 1 << 20;
+            var truncated = MakePackage("Pkg", new[] { Deploy }, new Config { Os = Unix });
+            Assert.NotEqual(0, Launch(truncated));
         }
     }
 }

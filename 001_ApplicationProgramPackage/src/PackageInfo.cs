@@ -15,17 +15,23 @@ namespace ApplicationProgramPackage
         /// <summary>
         /// Scanning starts at offset 10240 and reads in 8-byte steps, so the end marker must sit at
         /// an offset that is 10240 plus a multiple of 8. Reaching end of file without finding it
-        /// returns zeros forever and never exits.
+        /// is a bad format.
         /// </summary>
         private long FindBottom(Stream stream)
         {
             stream.Seek(10240, SeekOrigin.Begin);
+            long length = stream.Length;
             ulong read;
             do
             {
                 read = Binary.ReadU64(stream);
                 if (read == 0xDE_AD_FA_CE_BE_EF_CA_FE) { break; }
-            } while (true);
+            } while (stream.Position < length);
+            if (read != 0xDE_AD_FA_CE_BE_EF_CA_FE)
+            {
+                System.Windows.Forms.MessageBox.Show("Bad APP format", "Application Program Package", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                throw new System.FormatException("Bad app format");
+            }
             return stream.Position - 8;
         }
 

@@ -140,20 +140,29 @@ namespace ApplicationProgramPackage
         {
             string tempDirectoryName = Path.GetTempPath();
             // The launcher reads its appended package from a copy, because the running executable
-            // is locked. The copy is deleted only after every resource has been extracted from it.
+            // is locked. The copy is deleted once every resource has been extracted from it, or
+            // reading or extracting has failed.
             string appTempFilename = tempDirectoryName + Path.DirectorySeparatorChar + Guid.NewGuid().ToString();
             File.Copy(Assembly.GetExecutingAssembly().Location, appTempFilename);
-            PackageInfo package = new PackageInfo(appTempFilename);
-            Manifest.Configuration configuration = GetConfiguration(package);
-            string appDirectoryName = configuration.Location.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar+ package.Name;
-
-            Directory.CreateDirectory(appDirectoryName);
-            foreach (var resource in package.Resources)
+            PackageInfo package;
+            Manifest.Configuration configuration;
+            string appDirectoryName;
+            try
             {
-                resource.ExtractTo(appTempFilename, appDirectoryName, package.MapIndex);
-            }
+                package = new PackageInfo(appTempFilename);
+                configuration = GetConfiguration(package);
+                appDirectoryName = configuration.Location.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar+ package.Name;
 
-            File.Delete(appTempFilename);
+                Directory.CreateDirectory(appDirectoryName);
+                foreach (var resource in package.Resources)
+                {
+                    resource.ExtractTo(appTempFilename, appDirectoryName, package.MapIndex);
+                }
+            }
+            finally
+            {
+                File.Delete(appTempFilename);
+            }
 
             // Any nonzero exit code from deployment stops the launch before the main program runs,
             // and leaves the extracted files in place.
@@ -162,7 +171,10 @@ namespace ApplicationProgramPackage
                 MessageBox.Show("Deployment failed.", package.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(3);
             }
-            StartExecute(appDirectoryName, configuration.Executable, configuration.Arguments, configuration.Privilege);
+            if (StartExecute(appDirectoryName, configuration.Executable, configuration.Arguments, configuration.Privilege) == 127)
+            {
+                MessageBox.Show("Failed to start " + package.Name + ".", package.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
 
             // Remove files and directory after execute
             if (configuration.State == Manifest.Configuration.StateType.Stateless)

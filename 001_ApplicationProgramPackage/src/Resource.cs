@@ -43,9 +43,11 @@ namespace ApplicationProgramPackage
                     byte[] buf = new byte[1024 * 1024 * 16];
                     for (long remain = this.Length; remain > 0;)
                     {
-                        // A Read that returns 0 before Length bytes have been copied would leave
-                        // remain unchanged and loop forever.
                         int readSize = applicationFile.Read(buf, 0, (int)Math.Min(buf.Length, remain));
+                        if (readSize == 0)
+                        {
+                            throw new EndOfStreamException("Resource data is cut short: " + FileName);
+                        }
                         outputFile.Write(buf, 0, readSize);
                         remain -= readSize;
                     }

@@ -84,7 +84,7 @@ namespace CustomerConfiguration
             color =color.Replace(" ", "");
             var c = defaultColor;
             Console.WriteLine(color);
-            if (color.StartsWith("#"))
+            if (color.StartsWith("#") && (color.Length == "#000000".Length || color.Length == "#00000000".Length))
             {
                 c.R = byte.Parse(color.Substring(1, 2), NumberStyles.HexNumber);
                 c.G = byte.Parse(color.Substring(3, 2), NumberStyles.HexNumber);

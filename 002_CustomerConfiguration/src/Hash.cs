@@ -23,8 +23,10 @@ namespace CustomerConfiguration
 
         private static byte[] ComputeByteHash(byte[] input, int version = CurrentVersion)
         {
-            var sha = SHA512.Create();
-            return sha.ComputeHash(input);
+            using (var sha = SHA512.Create())
+            {
+                return sha.ComputeHash(input);
+            }
         }
 
         private static string ToHexDigest(byte[] input)

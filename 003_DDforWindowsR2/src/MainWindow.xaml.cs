@@ -264,25 +264,34 @@ namespace DD_for_Windows_R2
 
             LockOperation();
 
-            // An exception from opening or hashing the file skips UnLockOperation, leaving the
-            // controls disabled.
-            var md5Provider = new MD5CryptoServiceProvider();
-
-            // The stream stays open until the hash completes, because the worker task reads from
-            // it.
-            using (var reader = new BufferedStream(File.OpenRead(FilePath)))
+            // A file that cannot be opened or read, such as one locked by another process, is
+            // reported, and the controls are unlocked again.
+            try
             {
-                OperationProgress.IsIndeterminate = true;
-                ProgMessage = Resources.CalculatingMd5;
+                // The stream stays open until the hash completes, because the worker task reads
+                // from it.
+                using (var md5Provider = new MD5CryptoServiceProvider())
+                using (var reader = new BufferedStream(File.OpenRead(FilePath)))
+                {
+                    OperationProgress.IsIndeterminate = true;
+                    ProgMessage = Resources.CalculatingMd5;
 
-                // Hashing runs on a worker thread; the text box is assigned after the await, back
-                // on the UI thread. The hex string has its dashes removed, e.g. "D4-1D" becomes
-                // "D41D".
-                Md5TextBox.Text = await Task<string>.Run(() => BitConverter.ToString(md5Provider.ComputeHash(reader)).Replace("-", String.Empty));
-
-                StopProgress();
+                    // Hashing runs on a worker thread; the text box is assigned after the await,
+                    // back on the UI thread. The hex string has its dashes removed, e.g. "D4-1D"
+                    // becomes "D41D".
+                    Md5TextBox.Text = await Task<string>.Run(() => BitConverter.ToString(md5Provider.ComputeHash(reader)).Replace("-", String.Empty));
+                }
+            }
+            catch (IOException)
+            {
+                MessageBox.Show(Resources.IOError, Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                MessageBox.Show(Resources.NotPermitted, Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
+            StopProgress();
             UnLockOperation();
         }
 
