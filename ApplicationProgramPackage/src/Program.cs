@@ -94,7 +94,7 @@ namespace ApplicationProgramPackage
         /// left blank. A failure to launch, including a declined elevation prompt, is reported as
         /// 127.
         /// </summary>
-        private static int StartExecute(string location, string executable, IReadOnlyList<string> arguments, bool priviledge)
+        private static int StartExecute(string location, string executable, IReadOnlyList<string> arguments, bool privilege)
         {
             if (executable == null || executable.Length == 0) { return 0; }
             string args = "";
@@ -115,7 +115,7 @@ namespace ApplicationProgramPackage
 
             var processStartInfo = new ProcessStartInfo();
             processStartInfo.FileName = executable;
-            if (priviledge)
+            if (privilege)
             {
                 // The runas verb only takes effect with UseShellExecute, which defaults to true on
                 // .NET Framework.

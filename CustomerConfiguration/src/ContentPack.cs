@@ -132,7 +132,7 @@ namespace CustomerConfiguration
             }
         }
 
-        public static SecureContentPack CreateAndCheckAuthrized(string path)
+        public static SecureContentPack CreateAndCheckAuthorized(string path)
         {
             var tmpFile = Path.GetTempFileName();
             Console.WriteLine("tmp: " + tmpFile);

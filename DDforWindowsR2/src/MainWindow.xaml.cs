@@ -39,7 +39,7 @@ namespace DD_for_Windows_R2
             // and HelpFilePath also remain null.
             try
             {
-                var content = SecureContentPack.CreateAndCheckAuthrized(SecureContentPack.GetSecureContentPackPath());
+                var content = SecureContentPack.CreateAndCheckAuthorized(SecureContentPack.GetSecureContentPackPath());
 
                 Contents = content;
 

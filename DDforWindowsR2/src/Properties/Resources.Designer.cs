@@ -125,9 +125,9 @@ namespace DD_for_Windows_R2.Properties {
             }
         }
         
-        public static string DoContinuePropmt {
+        public static string DoContinuePrompt {
             get {
-                return ResourceManager.GetString("DoContinuePropmt", resourceCulture);
+                return ResourceManager.GetString("DoContinuePrompt", resourceCulture);
             }
         }
         
