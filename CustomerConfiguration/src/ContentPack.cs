@@ -60,13 +60,13 @@ namespace CustomerConfiguration
         {
             var customerName = Path.GetFileNameWithoutExtension(Path.GetFileName(inputPath));
             
-            using (var ifs2 = new BufferedStream(new FileStream(inputPath, FileMode.Open)))
+            using (var ifs = new BufferedStream(new FileStream(inputPath, FileMode.Open)))
             {
                 var iv = new byte[16];
-                ifs2.Read(iv, 0, iv.Length);
+                ifs.Read(iv, 0, iv.Length);
 
                 var salt = new byte[16];
-                ifs2.Read(salt, 0, salt.Length);
+                ifs.Read(salt, 0, salt.Length);
 
                 var aesm = new AesManaged
                 {
@@ -83,7 +83,7 @@ namespace CustomerConfiguration
                 Console.WriteLine("iv: " + BitConverter.ToString(aesm.IV));
 
                 using (var ofs = new BufferedStream(new FileStream(outputPath, FileMode.Create)))
-                using (var cs = new CryptoStream(ifs2, dec, CryptoStreamMode.Read))
+                using (var cs = new CryptoStream(ifs, dec, CryptoStreamMode.Read))
                 {
                     var buffer = new byte[65536];
                     while (true)
@@ -115,17 +115,17 @@ namespace CustomerConfiguration
 
             var enc = aesm.CreateEncryptor(aesm.Key, aesm.IV);
             
-            using (var ofs1 = new BufferedStream(new FileStream(outputPath + @"\" + customerName + ".pack", FileMode.Create)))
-            using (var ifs1 = new BufferedStream(new FileStream(inputPath, FileMode.Open)))
-            using (var cs = new CryptoStream(ofs1, enc, CryptoStreamMode.Write))
+            using (var ofs = new BufferedStream(new FileStream(outputPath + @"\" + customerName + ".pack", FileMode.Create)))
+            using (var ifs = new BufferedStream(new FileStream(inputPath, FileMode.Open)))
+            using (var cs = new CryptoStream(ofs, enc, CryptoStreamMode.Write))
             {
-                ofs1.Write(aesm.IV, 0, aesm.IV.Length);
-                ofs1.Write(salt, 0, salt.Length);
+                ofs.Write(aesm.IV, 0, aesm.IV.Length);
+                ofs.Write(salt, 0, salt.Length);
 
                 var buffer = new byte[65536];
                 while (true)
                 {
-                    var read = ifs1.Read(buffer, 0, buffer.Length);
+                    var read = ifs.Read(buffer, 0, buffer.Length);
                     if (read <= 0) break;
                     cs.Write(buffer, 0, read);
                 }

@@ -605,14 +605,14 @@ namespace DD_for_Windows_R2
                 {
                     // Mount-DiskImage with PassThru pipes the mounted image to Get-Volume, so the
                     // output holds its volumes; no output means nothing was mounted.
-                    var PSOutput = ps.AddCommand("Mount-DiskImage").AddParameter("ImagePath", path).AddParameter("PassThru")
+                    var psOutput = ps.AddCommand("Mount-DiskImage").AddParameter("ImagePath", path).AddParameter("PassThru")
                         .AddCommand("Get-Volume").Invoke();
 
-                    if (PSOutput.Count == 0) return false;
+                    if (psOutput.Count == 0) return false;
 
                     // Only the first volume's drive letter is kept, even when the image holds
                     // several volumes.
-                    foreach (var x in PSOutput[0].Properties)
+                    foreach (var x in psOutput[0].Properties)
                     {
                         if (x.Name == "DriveLetter")
                         {
