@@ -112,15 +112,15 @@ namespace ApplicationProgramPackage
                 // State and OS are read as UInt16, but architecture is read as UInt32. Undefined
                 // values fall back to Stateless or All rather than failing.
                 int stateSpecifier = Binary.ReadU16(stream);
-                if (System.Enum.IsDefined(typeof(StateType), stateSpecifier)) { State = (StateType)System.Enum.ToObject(typeof(StateType), stateSpecifier); }
+                if (Enum.IsDefined(typeof(StateType), stateSpecifier)) { State = (StateType)stateSpecifier; }
                 else { State = StateType.Stateless; }
 
                 int osSpecifier = Binary.ReadU16(stream);
-                if (System.Enum.IsDefined(typeof(OsType), osSpecifier)) { Os = (OsType)System.Enum.ToObject(typeof(OsType), osSpecifier); }
+                if (Enum.IsDefined(typeof(OsType), osSpecifier)) { Os = (OsType)osSpecifier; }
                 else { Os = OsType.All; }
 
                 int archSpecifier = (int)Binary.ReadU32(stream);
-                if (System.Enum.IsDefined(typeof(ArchitectureType), archSpecifier)) { Architecture = (ArchitectureType)System.Enum.ToObject(typeof(ArchitectureType), archSpecifier); }
+                if (Enum.IsDefined(typeof(ArchitectureType), archSpecifier)) { Architecture = (ArchitectureType)archSpecifier; }
                 else { Architecture = ArchitectureType.All; }
             }
         }

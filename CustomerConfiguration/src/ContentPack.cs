@@ -58,7 +58,7 @@ namespace CustomerConfiguration
         
         public static string Unpack(string inputPath, string outputPath)
         {
-            var customerName = Path.GetFileNameWithoutExtension(Path.GetFileName(inputPath));
+            var customerName = Path.GetFileNameWithoutExtension(inputPath);
             
             using (var ifs = new BufferedStream(new FileStream(inputPath, FileMode.Open)))
             {

@@ -279,7 +279,7 @@ namespace DD_for_Windows_R2
                     // Hashing runs on a worker thread; the text box is assigned after the await,
                     // back on the UI thread. The hex string has its dashes removed, e.g. "D4-1D"
                     // becomes "D41D".
-                    Md5TextBox.Text = await Task<string>.Run(() => BitConverter.ToString(md5Provider.ComputeHash(reader)).Replace("-", String.Empty));
+                    Md5TextBox.Text = await Task.Run(() => BitConverter.ToString(md5Provider.ComputeHash(reader)).Replace("-", String.Empty));
                 }
             }
             catch (IOException)
@@ -428,7 +428,7 @@ namespace DD_for_Windows_R2
             ProgMessage = Resources.Mounting;
 
             var m = new Mounter(file);
-            if (await Task<bool>.Run(() => m.Mount())) { return true; }
+            if (await Task.Run(() => m.Mount())) { return true; }
 
             if(doConvert && await DoConvert(file + ".vhdx", file)) { return await MountWithConvert(false, file + ".vhdx"); }
             return false;
