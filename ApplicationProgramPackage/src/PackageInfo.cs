@@ -13,6 +13,16 @@ namespace ApplicationProgramPackage
         public string Name { get; }
 
         /// <summary>
+        /// Tells the user that the package is malformed and gives the exception that stops the
+        /// launch.
+        /// </summary>
+        private static System.FormatException BadFormat()
+        {
+            System.Windows.Forms.MessageBox.Show("Bad APP format", "Application Program Package", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            return new System.FormatException("Bad app format");
+        }
+
+        /// <summary>
         /// Scanning starts at offset 10240 and reads in 8-byte steps, so the end marker must sit at
         /// an offset that is 10240 plus a multiple of 8. Reaching end of file without finding it
         /// is a bad format.
@@ -29,8 +39,7 @@ namespace ApplicationProgramPackage
             } while (stream.Position < length);
             if (read != 0xDE_AD_FA_CE_BE_EF_CA_FE)
             {
-                System.Windows.Forms.MessageBox.Show("Bad APP format", "Application Program Package", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                throw new System.FormatException("Bad app format");
+                throw BadFormat();
             }
             return stream.Position - 8;
         }
@@ -50,8 +59,7 @@ namespace ApplicationProgramPackage
 
                 if (Signature != Binary.ReadString(fs))
                 {
-                    System.Windows.Forms.MessageBox.Show("Bad APP format", "Application Program Package", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                    throw new System.FormatException("Bad app format");
+                    throw BadFormat();
                 }
 
                 // The format version is read only so the stream advances past it; nothing else
